@@ -78,7 +78,7 @@ public static class FlightGlobals
 }
 public class Vessel : MonoBehaviour
 {
-    public enum Situations { LANDED, SPLASHED, PRELAUNCH, FLYING, SUB_ORBITAL, ORBITING, ESCAPING, DOCKED }
+    public enum Situations { LANDED, SPLASHED, PRELAUNCH, FLYING, SUB_ORBITAL, ORBITING }
     public string vesselName = "";
     public Situations situation = Situations.PRELAUNCH;
     public CelestialBody mainBody = new CelestialBody();

@@ -9,7 +9,7 @@ namespace UnityEngine
     public enum TextureFormat { ARGB32 }
     public enum FontStyle { Normal, Bold }
     public enum TextAnchor { MiddleLeft, MiddleCenter }
-    public enum TextClipping { Overflow, Clip }
+    public enum TextClipping { Overflow }
 
     public static class Mathf
     {
@@ -53,7 +53,6 @@ namespace UnityEngine
         public static Vector2 operator -(Vector2 a) { return new Vector2(-a.x, -a.y); }
         public static Vector2 operator *(Vector2 a, float k) { return new Vector2(a.x * k, a.y * k); }
         public static Vector2 operator /(Vector2 a, float k) { return new Vector2(a.x / k, a.y / k); }
-        public override string ToString() { return "(" + x + ", " + y + ")"; }
     }
 
     public struct Vector3
@@ -100,7 +99,6 @@ namespace UnityEngine
         public float yMax { get { return y + height; } }
         public Vector2 center { get { return new Vector2(x + width / 2f, y + height / 2f); } }
         public bool Contains(Vector2 p) { return p.x >= x && p.x < xMax && p.y >= y && p.y < yMax; }
-        public override string ToString() { return string.Format("({0:0}, {1:0}, {2:0}x{3:0})", x, y, width, height); }
     }
 
     public class RectOffset
