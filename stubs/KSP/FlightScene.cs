@@ -98,7 +98,11 @@ public class FlightScene
     public void Press(string text, int place = 1) { Send(new Event { type = EventType.MouseDown, target = text, place = place, mousePosition = mouse }); }
     public void Type(string fieldName, string text) { Send(new Event { type = EventType.KeyDown, target = fieldName, text = text, mousePosition = mouse }); }
     public void Slide(string label, float value) { Send(new Event { type = EventType.MouseDrag, target = label, value = value, mousePosition = mouse }); }
-    public void ClickToolbarButton() { ApplicationLauncher.Instance.buttons[0].Click(); }
+    public void ClickToolbarButton()
+    {
+        ApplicationLauncher.Instance.buttons[0].Click();
+        Frame();
+    }
 
     //  ----- the vessel -----
     /// <summary>Names the active vessel; a new one sits on the pad of a body with a 70 km atmosphere.</summary>

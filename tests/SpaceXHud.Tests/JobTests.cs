@@ -158,10 +158,8 @@ namespace SpaceXHud.Tests
             Assert.True(button.isOn);
             Assert.Contains("<HUD> TIMELINE", Controls);
             scene.ClickToolbarButton();
-            scene.Frame();
             Assert.Empty(Controls);
             scene.ClickToolbarButton();
-            scene.Frame();
             scene.Press("X");
             Assert.False(button.isOn);
             Assert.Empty(Controls);
