@@ -321,7 +321,7 @@ namespace SpaceXHud
         }
         /// <summary>
         /// Undoes every global change: event hooks, toolbar button, control lock, the stock click
-        /// block and a hidden stock UI.
+        /// block and a hidden stock UI; the material, kept across scenes, is destroyed.
         /// </summary>
         void OnDestroy()
         {
@@ -333,6 +333,7 @@ namespace SpaceXHud
             SetStockClicksBlocked(false);
             var ui = KSP.UI.UIMasterController.Instance;
             if (ui != null && stockHidden) ui.ShowUI();
+            if (mat != null) Destroy(mat);
         }
 
         //H swaps between the stock UI and this one

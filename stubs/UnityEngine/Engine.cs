@@ -12,6 +12,8 @@ namespace UnityEngine
         /// <summary>A real copy, as Unity makes: a class with parts of its own copies them too.</summary>
         public static T Instantiate<T>(T original) where T : Object { return (T)original.Copy(); }
         internal virtual Object Copy() { return (Object)MemberwiseClone(); }
+        /// <summary>Nothing here holds an engine resource, so there is nothing to free.</summary>
+        public static void Destroy(Object obj) { }
     }
     public class Component : Object
     {
