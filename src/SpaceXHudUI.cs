@@ -1740,13 +1740,13 @@ namespace SpaceXHud
             {
                 // A name that is empty once cleaned is saved as MISSION.
                 if (string.IsNullOrEmpty(Clean(edit.name))) edit.name = "MISSION";
-                SaveMission(edit);
+                bool ok = SaveMission(edit);
                 ApplyMission(edit);
                 // Saving the mission name in the settings lets Start find it again through
-                // FindMission in the next flight.
-                cfg.mission = edit.name;
-                SaveSettings();
-                statusText = "Mission saved and applied.";
+                // FindMission in the next flight; a mission that could not be written isn't named.
+                if (ok) { cfg.mission = edit.name; SaveSettings(); }
+                statusText = ok ? "Mission saved and applied." : "Mission applied, but could not be saved.";
+                savedAt = Time.realtimeSinceStartup;
             }
             GUILayout.EndHorizontal();
         }
@@ -1966,7 +1966,7 @@ namespace SpaceXHud
             }
             catch (Exception e) { Debug.LogWarning("[SpaceXHud] Could not list missions: " + e.Message); }
         }
-        void SaveMission(Mission m)
+        bool SaveMission(Mission m)
         {
             try
             {
@@ -1983,8 +1983,9 @@ namespace SpaceXHud
                 n.Save(MissionFile(m.name));
                 RefreshSaved();
                 savedAt = Time.realtimeSinceStartup; statusText = "Mission saved.";
+                return true;
             }
-            catch (Exception e) { Debug.LogWarning("[SpaceXHud] Could not save mission: " + e.Message); }
+            catch (Exception e) { Debug.LogWarning("[SpaceXHud] Could not save mission: " + e.Message); return false; }
         }
         void DeleteMission(string name)
         {
