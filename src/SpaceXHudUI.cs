@@ -263,7 +263,7 @@ namespace SpaceXHud
         string lastVesselName = "";
 
         //animation state
-        const float GStart = 3.9269907f, GSweep = 4.712389f;      //225 deg, left past the bottom
+        const float GStart = 225f * Mathf.Deg2Rad, GSweep = 270f * Mathf.Deg2Rad;      //225 deg, left past the bottom
         static float gFade = 1f, gOffY = 0f;
         static readonly Color Dim = new Color(1, 1, 1, 0.62f), Faint = new Color(1, 1, 1, 0.25f), Dark = new Color(0.04f, 0.04f, 0.04f, 0.95f);
         Dictionary<string, float> shownFrac = new Dictionary<string, float>();
