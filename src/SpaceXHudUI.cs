@@ -1723,10 +1723,7 @@ namespace SpaceXHud
             GUILayout.BeginHorizontal();
             // A mission holds at most 24 events.
             if (GUILayout.Button("+ ADD EVENT", GUILayout.Height(26f * winU)) && edit.events.Count < 24)
-            {
-                EventDef added = Ev("EVENT", Trig.Altitude, 30);
-                edit.events.Add(added);
-            }
+                edit.events.Add(Ev("EVENT", Trig.Altitude, 30));
             GUILayout.EndHorizontal();
             GUILayout.Space(6f * winU);
             GUILayout.BeginHorizontal();
