@@ -773,21 +773,21 @@ namespace SpaceXHud
                     if (e != null && e.part != null && lastShownStages.Contains(e.part.inverseStage)) { held = true; break; }
                 if (held) burning = new HashSet<int>(lastShownStages); else lastShownStages.Clear();
             }
-            int active = -1;
+            int activeStage = -1;
             if (burning.Count == 0)
             {
                 foreach (ModuleEngines e in engines)
                 {
                     if (e == null || e.part == null) continue;
                     int s = e.part.inverseStage;
-                    if (s <= v.currentStage && s > active) active = s;   //highest stage already activated
+                    if (s <= v.currentStage && s > activeStage) activeStage = s;   //highest stage already activated
                 }
-                if (active < 0)
+                if (activeStage < 0)
                 {
                     int low = int.MaxValue;                              //nothing activated yet
                     foreach (ModuleEngines e in engines)
                         if (e != null && e.part != null && e.part.inverseStage < low) low = e.part.inverseStage;
-                    active = low == int.MaxValue ? -1 : low;
+                    activeStage = low == int.MaxValue ? -1 : low;
                 }
             }
             List<Vector3> pos = new List<Vector3>();
@@ -797,7 +797,7 @@ namespace SpaceXHud
             {
                 if (e == null || e.part == null) continue;
                 int stage = e.part.inverseStage;
-                bool use = burning.Count > 0 ? burning.Contains(stage) : stage == active;
+                bool use = burning.Count > 0 ? burning.Contains(stage) : stage == activeStage;
                 if (!use) continue;
 
                 bool any = false;
