@@ -78,7 +78,7 @@ namespace UnityEngine
     {
         public static void RotateAroundPivot(float angle, Vector2 pivot)
         {
-            float a = angle * Mathf.PI / 180f, c = Mathf.Cos(a), s = Mathf.Sin(a);
+            float a = angle * Mathf.Deg2Rad, c = Mathf.Cos(a), s = Mathf.Sin(a);
             Matrix4x4 r = new Matrix4x4 { m00 = c, m01 = -s, m10 = s, m11 = c,
                 m03 = pivot.x - c * pivot.x + s * pivot.y, m13 = pivot.y - s * pivot.x - c * pivot.y };
             GUI.matrix = r * GUI.matrix;
